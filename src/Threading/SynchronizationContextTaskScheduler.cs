@@ -36,5 +36,7 @@ namespace Renvilia.IntelliPHP.LanguageServer.Threading
             => _context == SynchronizationContext.Current && TryExecuteTask(task);
 
         public override int MaximumConcurrencyLevel => 1;
+
+        protected override IEnumerable<Task> GetScheduledTasks() => _tasks;
     }
 }

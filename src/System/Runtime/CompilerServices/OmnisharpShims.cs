@@ -10,6 +10,8 @@ namespace System.Runtime.CompilerServices
         {
             Version = c;
         }
+
+        public readonly int Version;
     }
 }
 
