@@ -21,7 +21,11 @@ using Renvilia.LanguageServer.TextDocument;
 using Renvilia.PHP.LSP.Text;
 using Renvilia.PHP.Syntax;
 using Renvilia.PHP.Text;
+using Renvilia.VisualStudio.Features;
+using PipeMethodCalls;
+using PipeMethodCalls.NetJson;
 using System;
+using System.Diagnostics;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading;
@@ -466,9 +470,36 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
         return null;
     }
 
-    string IIntelliPHPServer.ComposeSummary(string uri, string rawResponse)
+    private DocModelInference? _docModel;
+
+    /// <summary>
+    /// Summary of the given code from the doc-summary model, loaded on first use; both run on the
+    /// single-threaded scheduler.
+    /// </summary>
+    string IIntelliPHPServer.ComposeSummary(string code, string language)
     {
-        return null;
+        return _syncScheduler.InvokeAsync(() => (_docModel ??= new DocModelInference(this)).PredictSummary(code)).GetAwaiter().GetResult();
+    }
+
+    private int _pipes_count;
+
+    private static readonly PhpFeature IntelliPhpFeature = new PhpFeature("IntelliPhpFeature", "https://docs.renvilia.com/vscode/editor/intelliphp", featureLevel: LicenseFeatureLevel.Elite);
+
+    [RpcMethod("renvilia/createNamedPipe")]
+    private async ValueTask<string> CreateNamedPipe(CancellationToken cancellationToken)
+    {
+        await Task.Yield();
+
+        // The pipe name combines the process id with a counter that increases on each call, so
+        // every request gets its own name within this process.
+        var name = $"pipe_p{Process.GetCurrentProcess().Id}#{Interlocked.Increment(ref _pipes_count)}";
+        var pipe = new PipeServerWithCallback<IIntelliPHPClient, IIntelliPHPServer>(new NetJsonPipeSerializer(), name, () => this);
+
+        // The pipe waits for a client in the background and the name is returned at once;
+        // callbacks are served by this server instance.
+        _ = Task.Run(async () => await pipe.WaitForConnectionAsync(default(CancellationToken)));
+
+        return name;
     }
 
     #endregion
@@ -495,6 +526,12 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
             CommonRpcContext.Reader.JsonElement,
             RpcContext.Writer.ModelInfo,
             (JsonElement _, CancellationToken cancellation) => GetModelInfo(cancellation));
+
+        this.RegisterRequest(
+            "renvilia/createNamedPipe",
+            CommonRpcContext.Reader.JsonElement,
+            CommonRpcContext.Writer.String,
+            (JsonElement _, CancellationToken cancellation) => CreateNamedPipe(cancellation));
     }
     #endregion
 }

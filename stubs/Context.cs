@@ -29,8 +29,11 @@ namespace Renvilia.IntelliPhp.Context
     {
         ITokensSource Tokens { get; }
 
-        /// <summary>Index of the token at the cursor; the tokens before it are the code before the cursor.</summary>
+        /// <summary>Index of the token at the cursor.</summary>
         int CurrentTokenIndex { get; }
+
+        /// <summary>The selected completion that replaces the token at the cursor, if any.</summary>
+        string Suffix { get; }
 
         ILangElement? CurrentElement { get; }
     }
@@ -88,7 +91,8 @@ namespace Renvilia.IntelliPhp.Context.PredictionValidator
                 return false;
             }
 
-            int index = _context.CurrentTokenIndex - 1;
+            // the token at the cursor is code before it unless a selected completion replaces it
+            int index = _context.CurrentTokenIndex - (string.IsNullOrEmpty(_context.Suffix) ? 0 : 1);
             while (index >= 0 && _context.Tokens[index].Category is TokenCategory.WhiteSpace or TokenCategory.Comment) index--;
             if (index < 0)
             {

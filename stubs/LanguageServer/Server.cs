@@ -91,7 +91,7 @@ namespace Renvilia.LanguageServer
                 // answers once the requests that came before it are answered
                 var earlier = _running.Values.Where(r => r.Method != "shutdown").Select(r => r.Task).ToArray();
                 await Task.WhenAll(earlier.Select(t => t.ContinueWith(_ => { })));
-                return default;
+                return JsonDocument.Parse("null").RootElement;
             });
             RegisterNotification("exit", CommonRpcContext.Reader.JsonElement, _ => Dispose());
             RegisterNotification("$/cancelRequest", CommonRpcContext.Reader.CancelParams, args =>
