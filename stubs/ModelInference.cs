@@ -321,9 +321,9 @@ namespace Renvilia.IntelliPhp.CodeGeneration
         public List<string> Normalize(string code) =>
             Lex(code).Select(t => Normalize(t.Token, t.Text)).OfType<string>().ToList();
 
-        /// <summary>The normalized words of the first declaration, up to its "{" or ";".</summary>
+        /// <summary>The normalized words of the first declaration, up to its "{" or ";"; code without an open tag is read as PHP.</summary>
         public List<string> Declaration(string code) =>
-            Lex(code).TakeWhile(t => t.Token is not (Tokens.T_LBRACE or Tokens.T_SEMI_COLON))
+            Lex(code.TrimStart().StartsWith("<?") ? code : "<?php " + code).TakeWhile(t => t.Token is not (Tokens.T_LBRACE or Tokens.T_SEMI_COLON))
                 .Select(t => Normalize(t.Token, t.Text)).OfType<string>().ToList();
 
         /// <summary>For each doc comment: the declaration after it, "&lt;doc&gt;", the words of its first sentence, "&lt;/doc&gt;".</summary>
