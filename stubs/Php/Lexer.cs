@@ -152,7 +152,9 @@ namespace Renvilia.PHP.Syntax
             }
             if (c == '#' && !rest.StartsWith("#[".AsSpan()) || rest.StartsWith("//".AsSpan()))
             {
+                // the line break ends the comment and belongs to it, as in PHP
                 while (_pos < s.Length && s[_pos] != '\n' && !s.Slice(_pos).StartsWith("?>".AsSpan())) _pos++;
+                if (_pos < s.Length && s[_pos] == '\n') _pos++;
                 return Tokens.T_COMMENT;
             }
             if (rest.StartsWith("/*".AsSpan()))
