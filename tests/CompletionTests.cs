@@ -7,9 +7,6 @@ public class CompletionTests
 {
     const string Uri = "file:///work/c.php";
 
-    static object At(int line, int character, string? selected = null) =>
-        new { textDocument = new { uri = Uri }, position = new { line, character }, selectedCompletion = selected };
-
     static LspClient Start(string text, params string[] args)
     {
         var client = new LspClient(args);
@@ -25,7 +22,7 @@ public class CompletionTests
     public void Refused_locations_give_null(string text, int line, int character)
     {
         using var client = Start(text);
-        var answer = client.Request("renvilia/composeCompletion", At(line, character));
+        var answer = client.Complete(Uri, line, character);
         Assert.Null(answer["error"]);
         Assert.Null(answer["result"]);
     }
@@ -34,7 +31,7 @@ public class CompletionTests
     public void Selected_completion_replaces_the_typed_token()
     {
         using var client = Start("<?php\n$items = [1, 2];\nforeach ($it\n");
-        var result = client.Request("renvilia/composeCompletion", At(2, 12, "$items"))["result"]!;
+        var result = client.Complete(Uri, 2, 12, "$items")["result"]!;
 
         Assert.StartsWith("$items as $item", (string)result["suggestions"]![0]!["text"]!);
         Assert.Equal(9, (int)result["range"]!["start"]!["character"]!);
@@ -47,13 +44,13 @@ public class CompletionTests
         const string text = "<?php\n$user = new User(";
         using (var client = Start(text))
         {
-            var suggestion = client.Request("renvilia/composeCompletion", At(1, 22))["result"]!["suggestions"]![0]!;
+            var suggestion = client.Complete(Uri, 1, 22)["result"]!["suggestions"]![0]!;
             Assert.StartsWith("\"$1\"", (string)suggestion["snippet"]!);
             Assert.Equal(1, (int)suggestion["snippetsCount"]!);
         }
         using (var client = Start(text, "--snippets", "false"))
         {
-            var suggestions = client.Request("renvilia/composeCompletion", At(1, 22))["result"]!["suggestions"]!.AsArray();
+            var suggestions = client.Complete(Uri, 1, 22)["result"]!["suggestions"]!.AsArray();
             Assert.All(suggestions, s => Assert.Equal(0, (int)s!["snippetsCount"]!));
         }
     }

@@ -39,6 +39,9 @@ sealed class LspClient : IDisposable
         }
     }
 
+    public JsonObject Complete(string uri, int line, int character, string? selected = null) =>
+        Request("renvilia/composeCompletion", new { textDocument = new { uri }, position = new { line, character }, selectedCompletion = selected });
+
     public void Open(string uri, string text) =>
         Notify("textDocument/didOpen", new { textDocument = new { uri, languageId = "php", version = 1, text } });
 

@@ -7,9 +7,6 @@ public class SessionTests
 {
     const string Uri = "file:///work/a.php";
 
-    static object At(int line, int character, string? selected = null) =>
-        new { textDocument = new { uri = Uri }, position = new { line, character }, selectedCompletion = selected };
-
     [Fact]
     public void Editor_session_initialize_edit_complete_shutdown()
     {
@@ -19,7 +16,7 @@ public class SessionTests
         client.Notify("initialized", new { });
         client.Open(Uri, "<?php\n$items = [1, 2];\nforeach (");
 
-        var completion = client.Request("renvilia/composeCompletion", At(2, 9))["result"]!;
+        var completion = client.Complete(Uri, 2, 9)["result"]!;
         Assert.StartsWith("$items as $item", (string)completion["suggestions"]![0]!["text"]!);
         Assert.Equal(2, (int)completion["range"]!["start"]!["line"]!);
 
@@ -28,7 +25,7 @@ public class SessionTests
             textDocument = new { uri = Uri, version = 2 },
             contentChanges = new[] { new { range = new { start = new { line = 2, character = 9 }, end = new { line = 2, character = 9 } }, text = "$items as $item) {\n    echo " } },
         });
-        var afterEdit = client.Request("renvilia/composeCompletion", At(3, 9))["result"]!;
+        var afterEdit = client.Complete(Uri, 3, 9)["result"]!;
         Assert.StartsWith("$item;", ((string)afterEdit["suggestions"]![0]!["text"]!).TrimStart());
 
         Assert.Null(client.Request("shutdown", null)["error"]);
@@ -46,7 +43,7 @@ public class SessionTests
         Assert.Equal(-32601, (int)client.Request("renvilia/unknown", new { })["error"]!["code"]!);
         var failed = client.Request("renvilia/getModelInfo", new { });
         Assert.Contains("nonexistent", (string)failed["error"]!["message"]!);
-        Assert.NotNull(client.Request("renvilia/composeCompletion", At(2, 9))["error"]);
+        Assert.NotNull(client.Complete(Uri, 2, 9)["error"]);
         Assert.Null(client.Request("shutdown", null)["error"]);
     }
 }
