@@ -22,6 +22,7 @@ namespace Renvilia.IntelliPHP.LanguageServer.Threading
                 // queued.
                 _selfThreadId = Thread.CurrentThread.ManagedThreadId;
                 var @this = (SingleThreadedSynchronizationContext)state;
+                SetSynchronizationContext(@this);
 
                 while (_disposed == 0)
                 {

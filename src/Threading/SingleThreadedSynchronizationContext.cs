@@ -26,6 +26,8 @@ namespace Renvilia.IntelliPHP.LanguageServer.Threading
                 _selfThreadId = Thread.CurrentThread.ManagedThreadId;
 
                 var context = (SingleThreadedSynchronizationContext)o!;
+                // Current on the worker, so the task scheduler can run a waited task inline.
+                SetSynchronizationContext(context);
                 while (_disposed == 0)
                 {
                     context._signal.WaitOne();   // wait for a signal
