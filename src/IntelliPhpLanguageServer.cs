@@ -206,7 +206,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
             try
             {
                 // loads the model itself, after initialization the result is cached and the task is completed
-                model.SetResult(new PhpModelInference(options.ModelPath, options.Snippets, this));
+                model.SetResult(new PhpModelInference(options.ModelPath, !options.Snippets, this));
             }
             catch (Exception ex)
             {

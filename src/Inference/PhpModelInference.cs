@@ -78,7 +78,7 @@ internal class PhpModelInference : ModelInference
 	{
 		// Records the managed id of the thread that created the instance.
 		_owningThreadId = Environment.CurrentManagedThreadId;
-		_terminateOnUnknownLiteral = !terminateOnUnknownLiteral;
+		_terminateOnUnknownLiteral = terminateOnUnknownLiteral;
 	}
 
 	/// <summary>
