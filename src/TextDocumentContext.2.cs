@@ -122,7 +122,7 @@ namespace Renvilia.IntelliPHP.LanguageServer
             {
                 return 0;
             }
-            else if (position.Line > CurrentSnapshot.Count)
+            else if (position.Line >= CurrentSnapshot.Count)
             {
                 return CurrentSnapshot.TextLength;
             }

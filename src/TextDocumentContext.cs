@@ -78,7 +78,7 @@ namespace Renvilia.IntelliPHP.LanguageServer
                 return 0;
             }
 
-            if (pos.Line > CurrentSnapshot.Count)
+            if (pos.Line >= CurrentSnapshot.Count)
             {
                 return CurrentSnapshot.TextLength;
             }
