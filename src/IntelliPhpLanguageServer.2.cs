@@ -118,9 +118,8 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
             }
 
             // Only applies when the cursor sits exactly at the start of a token and an item is
-            // selected; the token before it then decides what gets replaced. This assumes tindex
-            // is at least 1 here.
-            if (tokenpos == hit.Span.Start && args.selectedCompletion != null)
+            // selected and a token stands before it; that token then decides what gets replaced.
+            if (tokenpos == hit.Span.Start && args.selectedCompletion != null && tindex > 0)
             {
                 // try to recover original token we have hit when cursor is not between the tokens, eg:
                 // "<?php $a\ncl|ss" where token tindex is already "class" token,
@@ -415,7 +414,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
         // the same instance it wraps.
         if ((object?)_context?.TextDocument == e.Document)
         {
-            _context = null;
+            Interlocked.Exchange(ref _context, null)?.Dispose();
         }
     }
 

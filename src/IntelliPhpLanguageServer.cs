@@ -101,7 +101,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
     private void Documents_DocumentClosed(object? sender, TextDocumentEventArgs e)
     {
         if (_context?.TextDocument == e.Document)
-            _context = null;
+            Interlocked.Exchange(ref _context, null)?.Dispose();
     }
 
     /// <summary>
@@ -284,7 +284,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
         // Using token before will give better results if previous chosen completion insert a continuation.
         // If previous completition is a keyword it does not need that, partial keyword will be used instead.
 
-        if (position == token.Span.Start && args.selectedCompletion != null)
+        if (position == token.Span.Start && args.selectedCompletion != null && tindex > 0)
         {
             // The token just before the cursor; when it is word-like and the current token is
             // whitespace, a comment, punctuation or an operator, prediction continues from the
