@@ -56,6 +56,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
     private TextDocumentContext? _context;
 
     private int _pipes_count;
+    private readonly System.Collections.Concurrent.ConcurrentBag<IDisposable> _pipes = new();
 
     private bool TryGetDocumentContext(ClientUri uri, out TextDocumentContext? context)
     {
@@ -262,6 +263,8 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
     public override void Dispose()
     {
         _syncContext.Dispose();
+        foreach (var pipe in _pipes)
+            pipe.Dispose();
 
         base.Dispose();
     }
@@ -462,6 +465,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
         // every request gets its own name within this process.
         var name = $"pipe_p{Process.GetCurrentProcess().Id}#{Interlocked.Increment(ref _pipes_count)}";
         var pipe = new PipeServerWithCallback<IIntelliPHPClient, IIntelliPHPServer>(new NetJsonPipeSerializer(), name, () => this);
+        _pipes.Add(pipe);
 
         // The pipe waits for a client in the background and the name is returned at once;
         // callbacks are served by this server instance.

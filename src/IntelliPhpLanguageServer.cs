@@ -403,6 +403,8 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
     public override void Dispose()
     {
         _syncContext.Dispose();
+        foreach (var pipe in _pipes)
+            pipe.Dispose();
 
         base.Dispose();
     }
@@ -482,6 +484,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
     }
 
     private int _pipes_count;
+    private readonly System.Collections.Concurrent.ConcurrentBag<IDisposable> _pipes = new();
 
     private static readonly PhpFeature IntelliPhpFeature = new PhpFeature("IntelliPhpFeature", "https://docs.renvilia.com/vscode/editor/intelliphp", featureLevel: LicenseFeatureLevel.Elite);
 
@@ -494,6 +497,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
         // every request gets its own name within this process.
         var name = $"pipe_p{Process.GetCurrentProcess().Id}#{Interlocked.Increment(ref _pipes_count)}";
         var pipe = new PipeServerWithCallback<IIntelliPHPClient, IIntelliPHPServer>(new NetJsonPipeSerializer(), name, () => this);
+        _pipes.Add(pipe);
 
         // The pipe waits for a client in the background and the name is returned at once;
         // callbacks are served by this server instance.
