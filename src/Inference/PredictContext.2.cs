@@ -90,7 +90,7 @@ namespace Renvilia.IntelliPHP.LanguageServer.Inference
                                 preferSingleQuotedStrings = true;
                                 break;
                             case Tokens.T_START_HEREDOC:
-                                preferSingleQuotedStrings = lexer.TokenTextSpan.StartsWith("'");
+                                preferSingleQuotedStrings = lexer.TokenTextSpan.Slice(3).TrimStart().StartsWith("'"); // after "<<<"
                                 break;
                         }
 
