@@ -183,7 +183,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
 
                 // Checked after the replace range is chosen but before waiting for the model, so
                 // blocked positions never queue work on the model thread.
-                if (ShouldStopPrediction(context.CurrentSnapshot, args.position.Line, tokenpos))
+                if (ShouldStopPrediction(context.CurrentSnapshot, Math.Min(args.position.Line, context.CurrentSnapshot.Count - 1), tokenpos))
                 {
                     ((ILogger)this).LogMessage("Not allowed prediction location");
                     return null;

@@ -344,7 +344,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
 
         // 2) Some placing where "ending on the same line" is not relevant, to do not wait until we wrote until the end of line.
         //    Try if the model will be able to predict anything from what is left here.
-        if (ShouldStopPrediction(context.CurrentSnapshot, args.position.Line, position))
+        if (ShouldStopPrediction(context.CurrentSnapshot, Math.Min(args.position.Line, context.CurrentSnapshot.Count - 1), position))
         {
             ((ILogger)this).LogMessage("Not allowed prediction location");
             return null!;

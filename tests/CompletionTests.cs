@@ -28,6 +28,13 @@ public class CompletionTests
     }
 
     [Fact]
+    public void A_line_past_the_last_completes_at_the_end_of_text()
+    {
+        using var client = Start("<?php\n$items = [1, 2];\nforeach (");
+        Assert.StartsWith("$items as $item", (string)client.Complete(Uri, 3, 0)["result"]!["suggestions"]![0]!["text"]!);
+    }
+
+    [Fact]
     public void Selected_completion_replaces_the_typed_token()
     {
         using var client = Start("<?php\n$items = [1, 2];\nforeach ($it\n");

@@ -19,8 +19,6 @@ public class SessionTests
         var completion = client.Complete(Uri, 2, 9)["result"]!;
         Assert.StartsWith("$items as $item", (string)completion["suggestions"]![0]!["text"]!);
         Assert.Equal(2, (int)completion["range"]!["start"]!["line"]!);
-        var pastLastLine = client.Complete(Uri, 3, 0)["result"]!;
-        Assert.StartsWith("$items as $item", (string)pastLastLine["suggestions"]![0]!["text"]!);
 
         client.Notify("textDocument/didChange", new
         {
