@@ -72,25 +72,25 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
     /// have the document. Example: asking for file B while A is cached replaces A's context, so a
     /// later request for A rebuilds it.
     /// </summary>
-    private bool TryGetDocumentContext(ClientUri e, out TextDocumentContext o)
+    private bool TryGetDocumentContext(ClientUri uri, out TextDocumentContext context)
     {
-        var c = _context;
-        if (c != null)
+        var current = _context;
+        if (current != null)
         {
-            if (c.TextDocument.Uri.Equals(e))
+            if (current.TextDocument.Uri.Equals(uri))
             {
-                o = c;
+                context = current;
                 return true;
             }
         }
 
-        if (documents.TryGetDocument(e, out var d))
+        if (documents.TryGetDocument(uri, out var document))
         {
-            Interlocked.Exchange(ref _context, new TextDocumentContext(d))?.Dispose();
-            o = _context;
-            return o.TextDocument.Uri.Equals(e);
+            Interlocked.Exchange(ref _context, new TextDocumentContext(document))?.Dispose();
+            context = _context;
+            return context.TextDocument.Uri.Equals(uri);
         }
-        o = null;
+        context = null;
         return false;
     }
 
@@ -114,14 +114,14 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
             _context.Changed(TextDocument.DetermineFirstChange(e.OldSnapshot, e.NewSnapshot), e.NewSnapshot);
     }
 
-    public IntelliPhpLanguageServer(ServerOptions e, CommonMessageReader o, CommonMessageWriter p)
-        : base(o, p)
+    public IntelliPhpLanguageServer(ServerOptions options, CommonMessageReader requestReader, CommonMessageWriter messageWriter)
+        : base(requestReader, messageWriter)
     {
         _syncScheduler = new SynchronizationContextTaskScheduler(_syncContext);
         // The server is passed as the task's AsyncState; the task stays incomplete until the
         // scheduled load in Initialize sets a result or an exception.
         model = new TaskCompletionSource<PhpModelInference>(this);
-        options = e;
+        this.options = options;
 
         documents = new TextDocumentCollection(this);
         documents.DocumentClosed += Documents_DocumentClosed;
@@ -197,7 +197,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
         }
     }
 
-    protected override InitializeResult Initialize(InitializeParams e)
+    protected override InitializeResult Initialize(InitializeParams @params)
     {
         // The load is queued and not awaited, so the initialize reply (incremental sync,
         // open/close notifications) goes out before the model is ready.
@@ -243,7 +243,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
         // Do not proceed if it's processed for modified/closed/other file
         if (!TryGetDocumentContext((ClientUri)args.TextDocument.Uri, out var context) || cancellation.IsCancellationRequested)
         {
-            return null!;
+            return null;
         }
         var pending = CreatePending(cancellation);
 
@@ -289,23 +289,23 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
             // The token just before the cursor; when it is word-like and the current token is
             // whitespace, a comment, punctuation or an operator, prediction continues from the
             // earlier token instead.
-            var thistoken = context.Tokens[tindex - 1];
-            if (!thistoken.IsWhitespace && !thistoken.IsComment && thistoken.Category != TokenCategory.Punctuation && thistoken.Category != TokenCategory.Operator)
+            var before = context.Tokens[tindex - 1];
+            if (!before.IsWhitespace && !before.IsComment && before.Category != TokenCategory.Punctuation && before.Category != TokenCategory.Operator)
             {
                 if (token.IsWhitespace || token.IsComment || token.Category == TokenCategory.Punctuation || token.Category == TokenCategory.Operator)
                 {
                     // fix token to be before
-                    token = thistoken;
+                    token = before;
                 }
             }
 
             // A variable just before the cursor always becomes the token, whatever the current
             // token is.
-            if (thistoken.Token == Tokens.T_VARIABLE)
+            if (before.Token == Tokens.T_VARIABLE)
             {
-                token = thistoken;
+                token = before;
             }
-            else if (thistoken.Category == TokenCategory.Punctuation)
+            else if (before.Category == TokenCategory.Punctuation)
             {
                 // After punctuation followed by whitespace or a comment, only {, : and ; let the
                 // request go on; any other punctuation returns no result.
@@ -314,8 +314,8 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
                     // ignoring { token because it starts a statement "; $client->{( ... )}"
                     // ignoring : as well (e.g. inner function within a class cannot have $this+'var')
                     // ignoring ; as well
-                    if (thistoken.Token != Tokens.T_OPEN_CURLY_BRACES && thistoken.Token != Tokens.T_COLON && thistoken.Token != Tokens.T_SEMI_COLON)
-                        return null!;
+                    if (before.Token != Tokens.T_OPEN_CURLY_BRACES && before.Token != Tokens.T_COLON && before.Token != Tokens.T_SEMI_COLON)
+                        return null;
                 }
             }
         }
@@ -324,7 +324,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
         // 1) filter tokens that are not worth predicting
         if (token.IsComment || token.Token == Tokens.EOF || token.Token == Tokens.T_QUOTE || token.Category == TokenCategory.StringLiteral || token.Category == TokenCategory.Html || token.Token == Tokens.T_INLINE_HTML || !token.Span.IsValid)
         {
-            return null!;
+            return null;
         }
 
         if (args.selectedCompletion != null)
@@ -347,7 +347,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
         if (ShouldStopPrediction(context.CurrentSnapshot, Math.Min(args.position.Line, context.CurrentSnapshot.Count - 1), position))
         {
             ((ILogger)this).LogMessage("Not allowed prediction location");
-            return null!;
+            return null;
         }
 
         // Waits here until the model has loaded; if loading failed, awaiting rethrows that
@@ -368,7 +368,7 @@ internal sealed class IntelliPhpLanguageServer : CommonLanguageServer, ILogger, 
         }
         else
         {
-            return null!;
+            return null;
         }
         return response;
     }

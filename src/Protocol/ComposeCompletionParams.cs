@@ -22,6 +22,6 @@ namespace Renvilia.IntelliPHP.LanguageServer.Protocol
         public Position position { get; set; } = null!;
 
         [JsonPropertyName("selectedCompletion")]
-        public string? selectedCompletion { get; set; } = null!;
+        public string? selectedCompletion { get; set; }
     }
 }
