@@ -27,7 +27,7 @@ namespace Renvilia.IntelliPHP.LanguageServer.Inference
         public string PredictSummary(string code, CancellationToken cancellation = default)
         {
             Logger.LogMessage("----------------------");
-            Logger.LogMessage($"Summarize requested");
+            Logger.LogMessage("Summarize requested");
             var startTime = DateTime.UtcNow;
             var predictedTokens = Predict(code, null, 0, 0, false, cancellation);
             var duration = DateTime.UtcNow - startTime;

@@ -102,15 +102,15 @@ internal class PhpModelInference : ModelInference
 			// can be prepended to every suggestion text.
 			var fullContext = context.WithSuffix(out var suffix);
 
-			var date = DateTime.UtcNow;
+			var startTime = DateTime.UtcNow;
 
 			// Hands the model the open brace and parenthesis counts for the caret's line, and the
 			// quote preference, all gathered by PredictContext.CreateContext.
 			var predictions = Predict(fullContext, null, context.OpenBracesOnCurrentLine, context.OpenedParenthesesOnCurrentLine,
 				context.PreferSingleQuotedStrings, cancellationToken);
 
-			var prevTime = DateTime.UtcNow - date;
-			date = DateTime.UtcNow;
+			var predictionTime = DateTime.UtcNow - startTime;
+			startTime = DateTime.UtcNow;
 
 			// The threshold is inclusive: a confidence of 0.25 stays and 0.24 is dropped. When a
 			// suffix exists, a prediction starting with a letter, digit or underscore is dropped,
@@ -120,7 +120,7 @@ internal class PhpModelInference : ModelInference
 				.Where(prediction => prediction.Confidence >= ConfidenceThreshold)
 				.Where(pred => string.IsNullOrEmpty(suffix) || !IsPhpIdentifierCharacter(pred[0].Text[0])); // If suffix is set, ensure prediction doesn't start with an identifier character.
 
-			Logger.LogMessage($"Predictions (took {prevTime}):");
+			Logger.LogMessage($"Predictions (took {predictionTime}):");
 
 			// Logs every raw prediction, including rejected ones, and marks those that failed the
 			// filters above with "x".
@@ -174,7 +174,7 @@ internal class PhpModelInference : ModelInference
 				}
 			}
 
-			Logger.LogMessage($"Filtering took {DateTime.UtcNow - date}");
+			Logger.LogMessage($"Filtering took {DateTime.UtcNow - startTime}");
 		}
 		catch (OperationCanceledException)
 		{
