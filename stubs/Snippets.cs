@@ -37,7 +37,7 @@ namespace Renvilia.Text.Snippets
         }
 
         /// <summary>Literal text with "$", "}" and "\" escaped; placeholders numbered from 1.</summary>
-        public string GetTexMateSnippet()
+        public string GetTextMateSnippet()
         {
             var sb = new StringBuilder();
             int number = 0;

@@ -102,7 +102,7 @@ namespace Renvilia.IntelliPHP.LanguageServer.Inference
                     var suggestion = new Suggestion
                     {
                         Text = suffix + predictionText,
-                        Snippet = suffix.Replace("$", "\\$") + snippetDefinition.GetTexMateSnippet(),
+                        Snippet = suffix.Replace("$", "\\$") + snippetDefinition.GetTextMateSnippet(),
                         Confidence = prediction.Confidence,
                         SequenceConfidence = prediction.SequenceConfidence,
                         SnippetsCount = snippetsCount

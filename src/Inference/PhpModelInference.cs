@@ -160,7 +160,7 @@ internal class PhpModelInference : ModelInference
 					var suggestion = new Suggestion
 					{
 						Text = suffix + text,
-						Snippet = suffix.Replace("$", "\\$") + snippet.GetTexMateSnippet(),
+						Snippet = suffix.Replace("$", "\\$") + snippet.GetTextMateSnippet(),
 						Confidence = item.Confidence,
 						SequenceConfidence = item.SequenceConfidence,
 						SnippetsCount = snippetsCount
