@@ -6,9 +6,9 @@ namespace System.Runtime.CompilerServices
         /// <summary>
         /// Stores the constructor value in Version.
         /// </summary>
-        public RefSafetyRulesAttribute(int c)
+        public RefSafetyRulesAttribute(int version)
         {
-            Version = c;
+            Version = version;
         }
 
         public readonly int Version;
